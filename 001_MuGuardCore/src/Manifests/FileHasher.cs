@@ -11,7 +11,7 @@ public static class FileHasher
 
     public static async Task<string> HashAsync(string path, CancellationToken cancellationToken = default)
     {
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize,
             FileOptions.SequentialScan | FileOptions.Asynchronous);
         var digest = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);

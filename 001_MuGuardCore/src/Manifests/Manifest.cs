@@ -120,7 +120,7 @@ public sealed class Manifest
         foreach (var entry in Entries)
         {
             var flags = entry.ClientChecked ? ClientCheckedFlag.ToString() : NoFlags;
-            text.Append(CultureInfo.InvariantCulture, $"{FileKeyword} {entry.Sha256} {entry.Size} {flags} {entry.Path}\n");
+            text.Append(FormattableString.Invariant($"{FileKeyword} {entry.Sha256} {entry.Size} {flags} {entry.Path}\n"));
         }
         return text.ToString();
     }

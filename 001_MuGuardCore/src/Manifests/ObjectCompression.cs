@@ -1,4 +1,8 @@
 using System.IO.Compression;
+#if NETFRAMEWORK
+// Mono has no BrotliStream: BrotliSharpLib writes and reads the same format.
+using BrotliSharpLib;
+#endif
 
 namespace MuGuard.Core.Manifests;
 
@@ -20,7 +24,12 @@ public static class ObjectCompression
         using var target = File.Create(targetPath);
         // The Brotli stream is disposed before the target file, flushing the final compressed
         // block.
+#if NETFRAMEWORK
+        using var brotli = new BrotliStream(target, CompressionMode.Compress);
+        brotli.SetQuality(Quality);
+#else
         using var brotli = new BrotliStream(target, new BrotliCompressionOptions { Quality = Quality });
+#endif
         source.CopyTo(brotli);
     }
 

@@ -1,4 +1,9 @@
 using System.Security.Cryptography;
+#if NETFRAMEWORK
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
+#endif
 
 namespace MuGuard.Core.Signing;
 
@@ -7,6 +12,28 @@ namespace MuGuard.Core.Signing;
 /// </summary>
 public static class ManifestSignature
 {
+#if NETFRAMEWORK
+    // Mono has no ECDSA: BouncyCastle signs and checks in the same formats.
+    private const string Algorithm = "SHA-256withECDSA";
+
+    public static byte[] Sign(ReadOnlySpan<byte> data, string privateKeyPem)
+    {
+        using var reader = new StringReader(privateKeyPem);
+        var key = (AsymmetricKeyParameter)new PemReader(reader).ReadObject();
+        var signer = SignerUtilities.GetSigner(Algorithm);
+        signer.Init(true, key);
+        signer.BlockUpdate(data.ToArray(), 0, data.Length);
+        return signer.GenerateSignature();
+    }
+
+    public static bool Verify(ReadOnlySpan<byte> data, ReadOnlySpan<byte> signature, string publicKeyBase64)
+    {
+        var signer = SignerUtilities.GetSigner(Algorithm);
+        signer.Init(false, PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyBase64)));
+        signer.BlockUpdate(data.ToArray(), 0, data.Length);
+        return signer.VerifySignature(signature.ToArray());
+    }
+#else
     /// <summary>
     /// The DER form is fixed on both sides; signing and checking with different formats would make
     /// every check fail.
@@ -29,4 +56,5 @@ public static class ManifestSignature
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyBase64), out _);
         return key.VerifyData(data, signature, HashAlgorithmName.SHA256, Format);
     }
+#endif
 }

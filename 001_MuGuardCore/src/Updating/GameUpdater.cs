@@ -218,10 +218,10 @@ public sealed class GameUpdater
         using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         long size = 0;
 
-        await using (Stream compressed = await _source.OpenAsync(
+        using (Stream compressed = await _source.OpenAsync(
             ReleaseLayout.GetObjectPath(entry.Sha256), cancellationToken).ConfigureAwait(false))
-        await using (Stream input = ObjectCompression.Decompress(compressed))
-        await using (FileStream output = new(
+        using (Stream input = ObjectCompression.Decompress(compressed))
+        using (FileStream output = new(
             temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, CopyBufferSize, FileOptions.Asynchronous))
         {
             byte[] buffer = new byte[CopyBufferSize];

@@ -69,7 +69,7 @@ public sealed class LocalFileCache
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
         IEnumerable<string> lines = _records.Select(r =>
-            string.Create(CultureInfo.InvariantCulture,
+            FormattableString.Invariant(
                 $"{r.Value.Sha256} {r.Value.Size} {r.Value.ModifiedTicks} {r.Key}"));
 
         // The whole file is rewritten, so records of files no longer in any manifest persist until
