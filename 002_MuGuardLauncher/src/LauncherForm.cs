@@ -101,7 +101,7 @@ internal sealed class LauncherForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(WindowWidth, WindowHeight);
         DoubleBuffered = true;
-        Icon? icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+        Icon? icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         if (icon is not null)
         {
             Icon = icon;

@@ -92,8 +92,8 @@ internal sealed class LauncherWorkflow
         // A matching release still gets a quick check without full verification, so missing files
         // are restored before PLAY is offered.
         return await UpdateAsync(false, progress, status, cancellationToken).ConfigureAwait(false)
-            ? StartState.Verify
-            : StartState.Unavailable;
+            ? StartState.Play
+            : StartState.LauncherReplaced;
     }
 
     /// <summary>

@@ -9,9 +9,8 @@ internal static class Program
     {
         ApplicationConfiguration.Initialize();
         // The game root is the launcher's own folder, so the launcher must sit next to the game
-        // files.
-        var executablePath = Environment.ProcessPath
-            ?? throw new InvalidOperationException("Unknown launcher path");
+        // files. Under Mono the process is mono itself, so the path is the launcher's own .exe.
+        var executablePath = Application.ExecutablePath;
         var gameRoot = Path.GetDirectoryName(executablePath)!;
         var afterUpdate = args.Contains(SingleInstance.AfterUpdateArgument);
 

@@ -39,7 +39,7 @@ internal sealed class SingleInstance : IDisposable
         // The upper-cased full path means two launchers in the same folder share a lock, whatever
         // casing or relative path was used, while separate installs don't block each other. Eight
         // hash bytes give a sixteen-character hex name.
-        var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(gameRoot).ToUpperInvariant()))[..8]);
+        var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(gameRoot).ToUpperInvariant())), 0, 8);
         var mutex = new Mutex(false, @"Local\MuLauncher-" + id);
         var show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\MuLauncher-" + id + "-show");
 

@@ -24,7 +24,7 @@ public sealed class GameSettings
     public bool ModernInterface { get; set; } = true;
     public string Font { get; set; } = "";
 
-    public static readonly IReadOnlyList<(string Value, string Label)> Fonts =
+    public static readonly IReadOnlyList<(string Name, string Label)> Fonts =
     [
         ("", "Default"),
         ("Liberation Sans", "Liberation Sans"),
