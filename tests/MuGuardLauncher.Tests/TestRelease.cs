@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using MuGuard.Core.Manifests;
 using MuGuard.Core.Signing;
 
@@ -18,9 +17,14 @@ internal sealed class TestRelease : IDisposable
     private string _version = "";
 
     /// <summary>Keeps the launcher's own data (accounts, preferences, log) out of the user's folder.</summary>
-    [ModuleInitializer]
-    internal static void UseTemporaryUserData() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "muguard-tests-" + Guid.NewGuid().ToString("N")));
+    static TestRelease()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "muguard-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        UserData = Path.Combine(folder, "MuLauncher");
+    }
+
+    public static string UserData { get; }
 
     public TestRelease()
     {
