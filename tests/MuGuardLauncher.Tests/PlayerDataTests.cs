@@ -32,7 +32,7 @@ public class PlayerDataTests
     }
 
     [Fact]
-    public void TheSettingsDialogWritesConfigIniAndTheCloseAfterPlayPreference()
+    public Task TheSettingsDialogWritesConfigIniAndTheCloseAfterPlayPreference() => UiThread.RunAsync(() =>
     {
         var game = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "muguard-" + Guid.NewGuid().ToString("N"))).FullName;
         File.WriteAllText(Path.Combine(game, "config.ini"), "[Window]\nWidth=640\nHeight=480\n[Extra]\nKeep=1\n");
@@ -53,7 +53,8 @@ public class PlayerDataTests
         Assert.Contains("Font=Liberation Sans\r\n", ini);
         Assert.True(LauncherPreferences.Load().CloseAfterPlay);
         Directory.Delete(game, recursive: true);
-    }
+        return Task.CompletedTask;
+    });
 
     [Fact]
     public void ErrorsAreLoggedForThePlayersReportAndAFullLogIsMovedAside()
