@@ -386,9 +386,10 @@ internal sealed class LauncherForm : Form
             linked.CancelAfter(limit);
         }
 
+        string? found;
         try
         {
-            _newRelease = await _workflow.FindNewReleaseAsync(linked.Token);
+            found = await _workflow.FindNewReleaseAsync(linked.Token);
         }
         catch (OperationCanceledException)
         {
@@ -400,10 +401,11 @@ internal sealed class LauncherForm : Form
             return; // keep the installed one; the repair button is still there if something is wrong
         }
 
-        // The ready flag is tested again because an update may have started while the check
-        // awaited.
-        if (_newRelease is not null && _ready)
+        // The ready flag and the installed release are tested again because an update may have
+        // started, or installed the found release, while the check awaited.
+        if (found is not null && _ready && found != _workflow.InstalledRelease)
         {
+            _newRelease = found;
             ShowNewRelease();
         }
     }

@@ -36,6 +36,37 @@ public class LauncherFormTests
         });
     }
 
+    [Fact]
+    public async Task AReleaseCheckThatReturnsDuringRepairDoesNotOfferTheReleaseRepairInstalled()
+    {
+        using var release = new TestRelease();
+        using var http = new HttpClient();
+        release.Write("game.sh", "");
+        await release.PublishAsync("1.0");
+
+        await UiThread.RunAsync(async () =>
+        {
+            using var form = new LauncherForm(release.Workflow(http, release.Settings("game.sh")));
+            form.Show();
+            var play = Field<ThemedButton>(form, "_play");
+            var repair = Field<ThemedButton>(form, "_repair");
+            await UntilAsync(() => play.Enabled && play.Text == "INSTALL");
+            play.PerformClick();
+            await UntilAsync(() => repair.Enabled && play.Text == "PLAY");
+
+            // The check (as on window activation) awaits the manifest while Repair installs 1.1.
+            await release.PublishAsync("1.1");
+            var check = (Task)typeof(LauncherForm).GetMethod("CheckReleaseAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(form, [null])!;
+            repair.PerformClick();
+            await check;
+            await UntilAsync(() => repair.Enabled && Field<Label>(form, "_version").Text == "Version 1.1");
+            Assert.Equal("PLAY", play.Text);
+            Assert.True(play.Enabled);
+            form.Close();
+        });
+    }
+
     private static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
