@@ -262,6 +262,6 @@ internal sealed class LauncherWorkflow
             startInfo.Environment["MUGUARD_LAUNCH_TOKEN"] = token;
         }
 
-        Process.Start(startInfo);
+        Process.Start(startInfo)?.Dispose();
     }
 }
