@@ -27,10 +27,18 @@ public sealed class HttpReleaseSource : IReleaseSource
         HttpResponseMessage response = await _httpClient.GetAsync(
             new Uri(_baseUri, path), HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
-        response.EnsureSuccessStatusCode();
+        try
+        {
+            response.EnsureSuccessStatusCode();
 
-        // The response is not disposed here; the returned stream holds it until the caller
-        // disposes it.
-        return await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            // On success the response is not disposed here; the returned stream holds it until the
+            // caller disposes it.
+            return await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
     }
 }
