@@ -5,7 +5,7 @@ namespace MuGuard.Core.Updating;
 /// <summary>A release sitting in a local folder, for instance on a network share.</summary>
 public sealed class FolderReleaseSource : IReleaseSource
 {
-    private string _root;
+    private readonly string _root;
 
     public FolderReleaseSource(string root)
     {

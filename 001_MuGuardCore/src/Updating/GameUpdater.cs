@@ -18,24 +18,24 @@ public sealed class GameUpdater
     private const int DownloadAttempts = 3;
     private const int CopyBufferSize = 64 * 1024;
 
-    private IReleaseSource _source;
-    private string _gameRoot;
+    private readonly IReleaseSource _source;
+    private readonly string _gameRoot;
     private readonly string _cachePath;
-    private string _publicKey;
+    private readonly string _publicKey;
 
     public GameUpdater(IReleaseSource source, string gameRoot, string publicKeyBase64)
     {
         _source = source;
         _gameRoot = gameRoot;
         _publicKey = publicKeyBase64;
-        _cachePath = Path.Combine(_gameRoot, "MuGuard", CacheFile);
+        _cachePath = Path.Combine(_gameRoot, ReleaseLayout.LocalFolder, CacheFile);
     }
 
     /// <summary>Downloads and signature verified the latest manifest.</summary>
     public async Task<SignedManifest> FetchManifestAsync(CancellationToken cancellationToken)
     {
-        byte[] text = await _source.GetBytesAsync("manifest.txt", cancellationToken).ConfigureAwait(false);
-        byte[] signature = await _source.GetBytesAsync("manifest.sig", cancellationToken).ConfigureAwait(false);
+        byte[] text = await _source.GetBytesAsync(ReleaseLayout.ManifestFile, cancellationToken).ConfigureAwait(false);
+        byte[] signature = await _source.GetBytesAsync(ReleaseLayout.SignatureFile, cancellationToken).ConfigureAwait(false);
         return SignedManifest.Verify(text, signature, _publicKey);
     }
 
@@ -102,8 +102,8 @@ public sealed class GameUpdater
 
             // Interlocked because the callbacks run concurrently; progress reports may arrive out
             // of order.
-            long total1 = Interlocked.Add(ref done, entry.Size);
-            progress?.Report(new UpdateProgress(UpdateStage.Downloading, total1, total, entry.Path));
+            long completed = Interlocked.Add(ref done, entry.Size);
+            progress?.Report(new UpdateProgress(UpdateStage.Downloading, completed, total, entry.Path));
         }).ConfigureAwait(false);
 
         // Reloaded after the downloads so the new files' size and write time are recorded with
@@ -141,12 +141,12 @@ public sealed class GameUpdater
     /// <summary>The manifest that was applied last, if there is one and is still signed properly.</summary>
     public SignedManifest? LoadLocalManifest()
     {
-        string directory = Path.Combine(_gameRoot, "MuGuard");
+        string directory = Path.Combine(_gameRoot, ReleaseLayout.LocalFolder);
 
         try
         {
-            byte[] text = File.ReadAllBytes(Path.Combine(directory, "manifest.txt"));
-            byte[] signature = File.ReadAllBytes(Path.Combine(directory, "manifest.sig"));
+            byte[] text = File.ReadAllBytes(Path.Combine(directory, ReleaseLayout.ManifestFile));
+            byte[] signature = File.ReadAllBytes(Path.Combine(directory, ReleaseLayout.SignatureFile));
             return SignedManifest.Verify(text, signature, _publicKey);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ManifestFormatException)
@@ -158,12 +158,12 @@ public sealed class GameUpdater
     /// <summary>Saves the signed manifest verified against the local files.</summary>
     public void SaveLocalManifest(SignedManifest manifest)
     {
-        string directory = Path.Combine(_gameRoot, "MuGuard");
+        string directory = Path.Combine(_gameRoot, ReleaseLayout.LocalFolder);
         // The signature is written first; if writing stops between the two files, the pair no
         // longer verifies and the load returns null.
         Directory.CreateDirectory(directory).Attributes |= FileAttributes.Hidden;
-        File.WriteAllBytes(Path.Combine(directory, "manifest.sig"), manifest.Signature);
-        File.WriteAllBytes(Path.Combine(directory, "manifest.txt"), manifest.Text);
+        File.WriteAllBytes(Path.Combine(directory, ReleaseLayout.SignatureFile), manifest.Signature);
+        File.WriteAllBytes(Path.Combine(directory, ReleaseLayout.ManifestFile), manifest.Text);
     }
 
     private async Task<bool> IsUpToDateAsync(ManifestEntry entry, LocalFileCache cache, CancellationToken cancellationToken)

@@ -5,7 +5,7 @@ namespace MuGuard.Core.Updating;
 /// <summary>A release served over HTTP, with relative paths against the server root.</summary>
 public sealed class HttpReleaseSource : IReleaseSource
 {
-    private HttpClient _httpClient;
+    private readonly HttpClient _httpClient;
     private readonly Uri _baseUri;
 
     /// <param name="httpClient">The client is shared by all the requests.</param>
