@@ -107,21 +107,21 @@ internal sealed class AccountStore
         // The client gets the login, a newline, then the password bytes, for example "abc\n"
         // followed by the password.
         var name = System.Text.Encoding.UTF8.GetBytes(account.Login + "\n");
-        var sealed_ = new byte[name.Length + password.Length];
-        name.CopyTo(sealed_, 0);
-        password.CopyTo(sealed_, name.Length);
+        var credentials = new byte[name.Length + password.Length];
+        name.CopyTo(credentials, 0);
+        password.CopyTo(credentials, name.Length);
         try
         {
             // A separate entropy from storage keeps the stored password blobs distinct from this
             // one, so the two cannot be swapped for each other.
             return Convert.ToBase64String(
-                ProtectedData.Protect(sealed_, AutoLoginEntropy, DataProtectionScope.CurrentUser));
+                ProtectedData.Protect(credentials, AutoLoginEntropy, DataProtectionScope.CurrentUser));
         }
         finally
         {
             // Both plaintext buffers are cleared whether or not Protect throws.
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(sealed_);
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(password);
+            CryptographicOperations.ZeroMemory(credentials);
+            CryptographicOperations.ZeroMemory(password);
         }
     }
 

@@ -161,7 +161,7 @@ internal sealed class LauncherForm : Form
         _removeAccount.SetBounds(small + SmallButtonWidth + 8, bar, SmallButtonWidth, ButtonHeight);
         // Settings ends 10 pixels before a 96-wide slot left of Repair: with width 688 it starts
         // at 24 + 688 - 96 - 96 - 10 = 510.
-        _settings.SetBounds(EdgeGap + width - ButtonWidth - 96 - 10, bar, ButtonWidth, ButtonHeight);
+        _settings.SetBounds(EdgeGap + width - ButtonWidth - ButtonWidth - 10, bar, ButtonWidth, ButtonHeight);
         _repair.SetBounds(EdgeGap + width - ButtonWidth, bar, ButtonWidth, ButtonHeight);
 
         // 960 - 24 - 200 = 736: the server label, play button and version stack in this 200-wide
@@ -480,13 +480,13 @@ internal sealed class LauncherForm : Form
         try
         {
             _status.Text = "Starting the game…";
-            string? password = null;
+            string? autoLogin = null;
             if (SelectedLogin is { } login)
             {
-                password = _accounts.GetAutoLogin(login);
+                autoLogin = _accounts.GetAutoLogin(login);
                 // A saved account whose password can't be recovered stops the start rather than
                 // opening the game without logging in.
-                if (password is null)
+                if (autoLogin is null)
                 {
                     _status.Text = "The saved password can't be read. Add the account again.";
                     _play.Enabled = true;
@@ -494,7 +494,7 @@ internal sealed class LauncherForm : Form
                 }
             }
 
-            await _workflow.StartGameAsync(password, _closing.Token);
+            await _workflow.StartGameAsync(autoLogin, _closing.Token);
             if (_preferences.CloseAfterPlay)
             {
                 Close();

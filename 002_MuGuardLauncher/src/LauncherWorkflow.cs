@@ -103,7 +103,7 @@ internal sealed class LauncherWorkflow
 
     /// <summary>
     /// Downloads what is missing or changed. fullCheck verifies what is already there as well;
-    /// that is what VERIFY is for.
+    /// that is what Repair is for.
     /// </summary>
     public async Task<bool> UpdateAsync(
         bool fullCheck,
@@ -248,7 +248,7 @@ internal sealed class LauncherWorkflow
         startInfo.Environment["MUGUARD_LAUNCHER"] = "1";
         if (autoLogin is not null)
         {
-            startInfo.Environment["MUGUARD_AUTO_LOGIN"] = autoLogin;
+            startInfo.Environment[AccountStore.AutoLoginVariable] = autoLogin;
         }
 
         // The token is requested for the installed release, so starting before any update has run

@@ -23,10 +23,10 @@ internal sealed class SettingsForm : Form
     private readonly ThemedCheckBox _vsync = new("Vertical sync (VSync)");
     private readonly ComboBox _interface = CreateComboBox();
     private readonly ComboBox _font = CreateComboBox();
-    private readonly ThemedSlider _sound = new(10);
-    private readonly ThemedSlider _music = new(10);
+    private readonly ThemedSlider _sound = new(GameSettings.MaximumVolume);
+    private readonly ThemedSlider _music = new(GameSettings.MaximumVolume);
     private readonly ThemedCheckBox _closeAfterPlay = new("Close the launcher after PLAY");
-    private int _nextRowTop = 24;
+    private int _nextRowTop = EdgeGap;
 
     public SettingsForm(string gameRoot, LauncherPreferences preferences)
     {

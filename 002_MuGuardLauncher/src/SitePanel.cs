@@ -114,7 +114,7 @@ internal sealed class SitePanel : Panel
     /// </summary>
     private string PageAddress => _site is null
         ? "about:blank"
-        : new Uri(_site, _release is null ? PagePath : "Launcher?release=" + Uri.EscapeDataString(_release)).ToString();
+        : new Uri(_site, _release is null ? PagePath : PagePath + "?release=" + Uri.EscapeDataString(_release)).ToString();
 
     protected override void OnPaint(PaintEventArgs e)
     {
