@@ -11,7 +11,7 @@ demo=$PWD/.demo
 export MONO_IOMAP=all
 
 dotnet build MuGuard.slnx -v q -nologo
-launcher=002_MuGuardLauncher/bin/Debug/net48
+launcher=MuGuardLauncher/bin/Debug/net48
 
 mkdir -p "$demo/client/Data" "$demo/release" "$demo/game"
 cp stubs/GameClient/bin/Debug/net48/main.exe "$launcher/MuGuardLauncher.exe" "$demo/client/"
